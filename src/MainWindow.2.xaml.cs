@@ -22,12 +22,6 @@ namespace TaskReminder;
 
 public partial class MainWindow : Window
 {
-    private readonly DispatcherTimer _reminderTimer;
-
-    private readonly ObservableCollection<TaskEntry> _tasks = [];
-
-    private ReminderSettings _settings = null!;
-
     public void ProcessNotificationAction(string argument)
     {
         string? action = ReadArgument(argument, "action");
@@ -90,13 +84,14 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Parses a query-style "key=value&amp;key=value" string. Keys and values are unescaped before
+    /// Parses a "key=value;key=value" string, the form in which AppNotificationBuilder and
+    /// AppNotificationButton join their arguments. Keys and values are unescaped before
     /// use, the first matching key wins, and parts without "=" are skipped. Returns null when the
     /// key is absent, which ProcessNotificationAction treats as no action.
     /// </summary>
     private static string? ReadArgument(string arguments, string key)
     {
-        foreach (string part in arguments.Split('&', StringSplitOptions.RemoveEmptyEntries))
+        foreach (string part in arguments.Split(';', StringSplitOptions.RemoveEmptyEntries))
         {
             var pair = part.Split('=', 2);
             if (pair.Length == 2 && Uri.UnescapeDataString(pair[0]) == key)

@@ -11,8 +11,6 @@ namespace TaskReminder
     public partial class MainWindow : Window
     {
         private bool _settingsVisible;
-        private TaskEntry? _editingTask;
-        private long? _editingSeriesId;
 
         public void OpenNewTaskForm()
         {
